@@ -26,6 +26,13 @@ public class SI_Registry
 		this.IsHKEYCurrentUser = isForCurrentUser;
 		_pathToRegistry = registryBasePath;
 		_regKey = _hKey; // default
+		try
+		{
+			_hKey.CreateSubKey(_pathToRegistry).Close();
+		}
+		catch
+		{
+		}
 	}
 
 	/// <summary>

@@ -174,7 +174,7 @@ namespace PelbeLix
 				 clientRole == ClientRole.Challengee )
 				 playerFitsJob = true;
 
-			if ( clientRole == ClientRole.GameObserver )
+			if ( clientRole == ClientRole.Observer )
 				 playerFitsJob = true;
 
 			if ( playerFitsJob && isPlayerInGame == false )
@@ -281,7 +281,7 @@ namespace PelbeLix
 
 			// One packet is built and reused for every recipient, then disposed after the loop.
 			NetworkPacket packetToSend = new NetworkPacket();
-			packetToSend.Write( GameMessageType.ACTION_RECEIVED );
+			packetToSend.Write( GameMessageType.GameAction );
 			packetToSend.Write( gameMessageNumber );
 			packetToSend.Write( key );
 			packetToSend.Write( gameActionString );
@@ -304,7 +304,7 @@ namespace PelbeLix
 		public void SendStateStringToAllOtherPlayersInGame( AttachedClient attachedClient, string key, string stateString, Server gameServer )
 		{
 			NetworkPacket packetToSend = new NetworkPacket();
-			packetToSend.Write( GameMessageType.ADD_UPDATE_GAME_STATE_INFORMATION );
+			packetToSend.Write( GameMessageType.SendStateString );
 			packetToSend.Write( key );
 			packetToSend.Write( stateString );
 
@@ -335,7 +335,7 @@ namespace PelbeLix
 				foreach ( string key in _stateCache.Keys )
 				{
 					NetworkPacket packetToSend = new NetworkPacket();
-					packetToSend.Write( GameMessageType.ADD_UPDATE_GAME_STATE_INFORMATION );
+					packetToSend.Write( GameMessageType.SendStateString );
 					packetToSend.Write( key  );
 					packetToSend.Write( (string)_stateCache[ key ] );
 
@@ -457,7 +457,7 @@ namespace PelbeLix
 			if (notifyOtherPlayers)
 			{
 				NetworkPacket leaveGameMessage = new NetworkPacket();
-				leaveGameMessage.Write(GameMessageType.WE_PLAYER_LEFT_GAME);
+				leaveGameMessage.Write(GameMessageType.PlayerLoggedOff);
 				leaveGameMessage.Write(attachedClient.Username);
 
 				SendPacketToAllOtherConnectedPlayersInGame(attachedClient, leaveGameMessage, gameServer);

@@ -30,7 +30,7 @@ public class Base_LobbyServer
 		this._dbquery = new MiddleTier(_dbName);
 		int[] gameTypeIDs = null;
 		string[] gameTypeNames = null;
-		int howManyGameTypes = _dbquery.GetGameTypeIDs(ref gameTypeIDs, ref gameTypeNames);
+		int howManyGameTypes = _dbquery.GetGameTypeIDs(out gameTypeIDs, out gameTypeNames);
 
 		for(int i=0; i<howManyGameTypes; i++)
 			if(gameTypeNames[i].ToLower() == "land of legends")
@@ -59,7 +59,7 @@ public class Base_LobbyServer
 		foreach (string username in this._playerList.Players.Keys)
 		{
 			PlayerObject user = (PlayerObject)this._playerList.Players[username];
-			if (user.PlayerId == playerID)
+			if (user.PlayerID == playerID)
 			{
 				this._playerList.Players.Remove(username);
 				return user;
@@ -72,13 +72,13 @@ public class Base_LobbyServer
 	public void SendUserListToClient(int playerIDToUpdate)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.UserList);
+		packet.Write((LobbyMessageType)LobbyMessageType.CurrentUserList);
 
 		foreach (string username in this._playerList.Players.Keys)
 		{
 			PlayerObject user = (PlayerObject)this._playerList.Players[username];
 
-			packet.Write(user.PlayerId);
+			packet.Write(user.PlayerID);
 			packet.Write(user.Username);
 			packet.Write(user.PlayerRating);
 			packet.Write(user.PlayerRank);
@@ -134,11 +134,11 @@ public class Base_LobbyServer
 	{
 		this.AddUser(loggingInPlayer);
 		NetworkPacket synchToLoggedInUser = new NetworkPacket();
-		synchToLoggedInUser.Write(LobbyMessageType.YouLoggedIn);
+		synchToLoggedInUser.Write(LobbyMessageType.LoginSuccess);
 		synchToLoggedInUser.Write(loggingInPlayer.UserID);
-		_lobbyServer.SendTo(loggingInPlayer.PlayerId, synchToLoggedInUser, 0,
-			(SendFlags.Guaranteed | SendFlags.NoLoop | SendFlags.NoComplete));
-		this.SendUserListToClient(loggingInPlayer.PlayerId);
+		_lobbyServer.SendTo(loggingInPlayer.PlayerID, synchToLoggedInUser, 0,
+			(SendFlags.Guaranteed | SendFlags.NoLoopback | SendFlags.NoComplete));
+		this.SendUserListToClient(loggingInPlayer.PlayerID);
 
 		this.WriteTextToChatArea(loggingInPlayer.Username + " successfully logged in...");
 	}
@@ -146,7 +146,7 @@ public class Base_LobbyServer
 	// Boots a player.
 	public virtual void KickPlayer(PlayerObject playerToKick)
 	{
-		int playerID = playerToKick.PlayerId;
+		int playerID = playerToKick.PlayerID;
 
 		// Remove him from our list of Players.
 		this.RemoveUser(playerID);
@@ -155,7 +155,7 @@ public class Base_LobbyServer
 		this.WriteTextToChatArea(playerToKick.Username + " was booted...");
 
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write(LobbyMessageType.YouWereKicked);
+		packet.Write(LobbyMessageType.ServerKick);
 					
 		// tell the player that they've been booted...
 		_lobbyServer.SendTo(playerID, packet, 0, SendFlags.NoComplete | SendFlags.Guaranteed);
@@ -196,7 +196,7 @@ public class Base_LobbyServer
 	private void _tellAllPlayersAboutUserLogoff(int playerID, string username)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write(LobbyMessageType.SomeoneLoggedOff);
+		packet.Write(LobbyMessageType.UserLogoff);
 		// these two aren't particularly critical and will be synched up on next pull....
 		packet.Write(playerID);
 		packet.Write(username);
@@ -225,7 +225,7 @@ public class Base_LobbyServer
 		if(_playerList.Players.ContainsKey(challengedPlayerUsername))
 		{
 			PlayerObject challengedPlayer = (PlayerObject)this._playerList.Players[challengedPlayerUsername];
-			int challengedPlayerID = challengedPlayer.PlayerId;
+			int challengedPlayerID = challengedPlayer.PlayerID;
 
 			// see if we find the player in the list of ChallengeInfo's...
 			if(ChallengeInfo.isPlayerAlreadyBeingChallenged(challengedPlayerUsername)) // guy is already being challenged
@@ -247,7 +247,7 @@ public class Base_LobbyServer
 	private void _rejectChallenge_AlreadyChallenged(int challengingPlayerID,  string challengedUserName)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeRejected);
+		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
 
 		this.WriteTextToChatArea(this._playerList.GetPlayerByID(challengingPlayerID).Username +
 			" tried to challenge " + challengedUserName + " but that player is already being challenged.");
@@ -261,7 +261,7 @@ public class Base_LobbyServer
 	private void _rejectChallenge_AlreadyChallenging(int challengingPlayerID, string challengedUserName)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeRejected);
+		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeTargetAlreadyChallenging);
 
 		this.WriteTextToChatArea(this._playerList.GetPlayerByID(challengingPlayerID).Username +
 			" tried to challenge " + challengedUserName + " but that player is already challenging someone else.");
@@ -275,7 +275,7 @@ public class Base_LobbyServer
 	private void _rejectChallenge_TargetNotLoggedIn(int challengingPlayerID, string challengedUserName)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.GuyYouChallengedNotLoggedIn);
+		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeTargetNotLoggedIn);
 
 		this.WriteTextToChatArea(this._playerList.GetPlayerByID(challengingPlayerID).Username +
 			" tried to challenge " + challengedUserName + " + but they weren't logged in.");
@@ -315,7 +315,7 @@ public class Base_LobbyServer
 					{
 						// deny the login...
 						responsePacket = new NetworkPacket();
-						responsePacket.Write(LobbyMessageType.LoginRejected_AlreadyLoggedIn);
+						responsePacket.Write(LobbyMessageType.LoggedInAlready);
 						_lobbyServer.SendTo(sendingPlayerID, responsePacket, 0, SendFlags.Guaranteed | SendFlags.NoComplete);
 						responsePacket.Dispose();
 						return;
@@ -325,7 +325,7 @@ public class Base_LobbyServer
 					int userID = -1;
 
 					// try to authenticate the user as a valid player...
-					LobbyMessageType authResponse = this._dbquery.AuthenticateUser(username, password, true, ref userID);
+					LobbyMessageType authResponse = this._dbquery.AuthenticateUser(username, password, true, out userID);
 
 					switch(userID)
 					{
@@ -350,8 +350,8 @@ public class Base_LobbyServer
 
 							// tell everyone else that he joined...
 							responsePacket = new NetworkPacket();
-							responsePacket.Write(LobbyMessageType.SomeoneLoggedOn);
-							responsePacket.Write(loggingInPlayer.PlayerId);
+							responsePacket.Write(LobbyMessageType.UserLogon);
+							responsePacket.Write(loggingInPlayer.PlayerID);
 							responsePacket.Write(loggingInPlayer.Username);
 							responsePacket.Write(loggingInPlayer.PlayerRating);
 							responsePacket.Write(loggingInPlayer.PlayerRank);
@@ -365,11 +365,11 @@ public class Base_LobbyServer
 					break;
 				
 				// Broad cast a received message to all connected clients.
-				case LobbyMessageType.ChatMessage:
+				case LobbyMessageType.MessageToAll:
 					sendingPlayerID = e.Message.SenderID;
 					string chatMessage = e.Message.ReceiveData.ReadString();
 					responsePacket = new NetworkPacket();
-					responsePacket.Write(LobbyMessageType.ChatMessage);
+					responsePacket.Write(LobbyMessageType.MessageToAll);
 					responsePacket.Write(sendingPlayerID);
 					responsePacket.Write(chatMessage);
 					this.WriteTextToChatArea(this._playerList.GetPlayerByID(sendingPlayerID).Username + ":  " + chatMessage);
@@ -380,7 +380,7 @@ public class Base_LobbyServer
 					break;
 
 				// send private chat...
-				case LobbyMessageType.ChatMessage_WhisperToUsername:
+				case LobbyMessageType.MessageToUser:
 					sendingPlayerID = e.Message.SenderID;
 					username = e.Message.ReceiveData.ReadString();
 					chatMessage = e.Message.ReceiveData.ReadString();
@@ -390,11 +390,11 @@ public class Base_LobbyServer
 					{
 						// see who he is...
 						PlayerObject targetChatGuy = (PlayerObject)_playerList.Players[username];
-						int targetPlayerID = targetChatGuy.PlayerId;
+						int targetPlayerID = targetChatGuy.PlayerID;
 						
 						// send the chat...
 						responsePacket = new NetworkPacket();
-						responsePacket.Write(LobbyMessageType.ChatMessage_WhisperToUsername);
+						responsePacket.Write(LobbyMessageType.MessageToUser);
 						responsePacket.Write(sendingPlayerID);
 						responsePacket.Write(chatMessage);
 						
@@ -406,7 +406,7 @@ public class Base_LobbyServer
 					break;
 
 				// a user has attempted to challenge another user...
-				case LobbyMessageType.Challenge:
+				case LobbyMessageType.ChallengePlayerToGame:
 				{
 					sendingPlayerID = e.Message.SenderID;
 
@@ -440,12 +440,12 @@ public class Base_LobbyServer
 						{
 							// grab the challenged player (we know he's there because we just checked above)...
 							PlayerObject challengedPlayer = (PlayerObject)this._playerList.Players[challengedUsername];
-							int challengedPlayerID = challengedPlayer.PlayerId;
+							int challengedPlayerID = challengedPlayer.PlayerID;
 							PlayerObject challengingPlayer = this._playerList.GetPlayerByID(sendingPlayerID);
 							
 							// construct packet and send down to the other player...
 							responsePacket = new NetworkPacket();
-							responsePacket.Write(LobbyMessageType.Challenge);
+							responsePacket.Write(LobbyMessageType.ChallengePlayerToGame);
 							responsePacket.Write(challengingPlayer.Username);
 							responsePacket.Write(gameType);
 							responsePacket.Write(isRated);
@@ -466,7 +466,7 @@ public class Base_LobbyServer
 					break;
 
 				// received a 'decline challenge' message from a client		
-				case LobbyMessageType.ChallengeDeclined:
+				case LobbyMessageType.ChallengeDenied:
 				{
 					sendingPlayerID = e.Message.SenderID;
 
@@ -478,9 +478,9 @@ public class Base_LobbyServer
 					{
 					    // send the reject message to the guy who sent the original challenge...
 						responsePacket = new NetworkPacket();
-						responsePacket.Write(LobbyMessageType.ChallengeDeclined);
+						responsePacket.Write(LobbyMessageType.ChallengeDenied);
 				
-						_lobbyServer.SendTo(challengingPlayer.PlayerId, responsePacket, 0, 
+						_lobbyServer.SendTo(challengingPlayer.PlayerID, responsePacket, 0, 
 							SendFlags.Guaranteed | SendFlags.NoComplete);
 						responsePacket.Dispose();
 
@@ -526,9 +526,9 @@ public class Base_LobbyServer
 					responsePacket = new NetworkPacket();
 					responsePacket.Write(LobbyMessageType.ChallengeAccepted);
 					responsePacket.Write(newGameID);
-					responsePacket.Write(ClientRole.ServingPlayer);
+					responsePacket.Write(ClientRole.Challenger);
 				
-					_lobbyServer.SendTo(challengingPlayer.PlayerId, responsePacket, 0, 
+					_lobbyServer.SendTo(challengingPlayer.PlayerID, responsePacket, 0, 
 						SendFlags.Guaranteed | SendFlags.NoComplete);
 					responsePacket.Dispose();
 
@@ -536,9 +536,9 @@ public class Base_LobbyServer
 					responsePacket = new NetworkPacket();
 					responsePacket.Write(LobbyMessageType.ChallengeAccepted);
 					responsePacket.Write(newGameID);
-					responsePacket.Write(ClientRole.ReceivingPlayer);
+					responsePacket.Write(ClientRole.Challengee);
 				
-					_lobbyServer.SendTo(challengedPlayer.PlayerId, responsePacket, 0, 
+					_lobbyServer.SendTo(challengedPlayer.PlayerID, responsePacket, 0, 
 						SendFlags.Guaranteed | SendFlags.NoComplete);
 					responsePacket.Dispose();
 
@@ -550,7 +550,7 @@ public class Base_LobbyServer
 				}
 					break;
 
-				case LobbyMessageType.ChallengeRejected:
+				case LobbyMessageType.ChallengeAlreadyIssuedToPlayer:
 					
 					break;
 				
@@ -578,6 +578,7 @@ public class Base_LobbyServer
 	// shut down and release resources...
 	public virtual void ShutDown()
 	{
+		this._lobbyServer.Dispose();
 		this.Dispose();
 	}
 }

@@ -99,7 +99,7 @@ public class Base_LobbyServer
     public void SendUserListToClient(int playerIDToUpdate)
     {
         NetworkPacket networkPacket = new NetworkPacket();
-        networkPacket.Write(LobbyMessageType.UpdatePlayerList);
+        networkPacket.Write(LobbyMessageType.CurrentUserList);
         PlayerObject po;
         foreach (string hashKey in _playerList.Players.Keys)
         {
@@ -167,7 +167,7 @@ public class Base_LobbyServer
 
         int[] gameTypeIDs = null;
         string[] gameTypeNames = null;
-        int numGameTypes = _dbquery.GetGameTypeIDs(ref gameTypeIDs, ref gameTypeNames);
+        int numGameTypes = _dbquery.GetGameTypeIDs(out gameTypeIDs, out gameTypeNames);
         for (int i = 0; i < numGameTypes; i++)
         {
             if (gameTypeNames[i].ToLower() == "land of legends")
@@ -189,7 +189,7 @@ public class Base_LobbyServer
 
         //Give the user ID and the XP for the player
         NetworkPacket loginSuccessMessage = new NetworkPacket();
-        loginSuccessMessage.Write(LobbyMessageType.LoginSuccessMessage);
+        loginSuccessMessage.Write(LobbyMessageType.LoginSuccess);
         loginSuccessMessage.Write(loggingInPlayer.UserID);
         loginSuccessMessage.Write(loggingInPlayer.XP);
         _sendMessageToClient(loggingInPlayer.PlayerID, loginSuccessMessage, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
@@ -282,7 +282,7 @@ public class Base_LobbyServer
     private void _sendSystemMessageToAllClients(string _message)
     {
         NetworkPacket packetToSend = new NetworkPacket();
-        packetToSend.Write(LobbyMessageType.SystemMessageToAll);
+        packetToSend.Write(LobbyMessageType.SystemMessage);
         packetToSend.Write(_message);
         this._sendMessageToClient(0, packetToSend, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
 
@@ -348,7 +348,7 @@ public class Base_LobbyServer
     {
         NetworkPacket packetToSend = new NetworkPacket();
 
-        packetToSend.Write(LobbyMessageType.DestroyPlayer);
+        packetToSend.Write(LobbyMessageType.UserLogoff);
         packetToSend.Write(playerID);
         packetToSend.Write(username);
         this._sendMessageToClient(0, packetToSend, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
@@ -381,7 +381,7 @@ public class Base_LobbyServer
     private void _rejectChallenge_AlreadyChallenged(int challengingPlayerID, string challengedUserName)
     {
         NetworkPacket packetToSend = new NetworkPacket();
-        packetToSend.Write(LobbyMessageType.ChallengeIsRejectedAlreadyChallenged);
+        packetToSend.Write(LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
         this.WriteTextToChatArea(_playerList.GetPlayerByID(challengingPlayerID).Username + " tried to challenge " + challengedUserName + " but that player is already being challenged.");
         this._sendMessageToClient(challengingPlayerID, packetToSend, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
 
@@ -392,7 +392,7 @@ public class Base_LobbyServer
     private void _rejectChallenge_AlreadyChallenging(int challengingPlayerID, string challengedUserName)
     {
         NetworkPacket packetToSend = new NetworkPacket();
-        packetToSend.Write(LobbyMessageType.ChallengeIsRejectedAlreadyChallenged);
+        packetToSend.Write(LobbyMessageType.ChallengeTargetAlreadyChallenging);
         this.WriteTextToChatArea(_playerList.GetPlayerByID(challengingPlayerID).Username + " tried to challenge " + challengedUserName + " but that player is already challenging someone else.");
         this._sendMessageToClient(challengingPlayerID, packetToSend, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
 
@@ -403,7 +403,7 @@ public class Base_LobbyServer
     private void _rejectChallenge_TargetNotLoggedIn(int challengingPlayerID, string challengedUserName)
     {
         NetworkPacket packetToSend = new NetworkPacket();
-        packetToSend.Write(LobbyMessageType.ChallengeIsRejectedTargetNotLoggedIn);
+        packetToSend.Write(LobbyMessageType.ChallengeTargetNotLoggedIn);
         this.WriteTextToChatArea(_playerList.GetPlayerByID(challengingPlayerID).Username + " tried to challenge " + challengedUserName + " + but they weren't logged in.");
         this._sendMessageToClient(challengingPlayerID, packetToSend, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
 
@@ -532,7 +532,7 @@ public class Base_LobbyServer
         _waitingForResponse = false;
 
         NetworkPacket message = new NetworkPacket();
-        message.Write(GameMessageType.MSG_SERVER_CONNECT);
+        message.Write(GameMessageType.InGamePlayerListLogin);
         try
         {
             _gameServerClient.Send(message, 0, SendFlags.Guaranteed | SendFlags.NoLoopback);
@@ -575,7 +575,7 @@ public class Base_LobbyServer
 
         switch (messageType)
         {
-            case GameMessageType.MSG_INGAME_PLAYERS:
+            case GameMessageType.CurrentInGamePlayerList:
                 lock (_playerListInGameServer)
                 {
                     _playerListInGameServer = new PlayerList();
@@ -623,7 +623,7 @@ public class Base_LobbyServer
         NetworkPacket outputPacket = new NetworkPacket();
 
         //Write the message type
-        outputPacket.Write(LobbyMessageType.InGamePlayerList);
+        outputPacket.Write(LobbyMessageType.CurrentInGamePlayerList);
 
         //build player list cache
         PlayerObject po;
@@ -688,7 +688,7 @@ public class Base_LobbyServer
               {
                 switch (messageType)
                 {
-                    case LobbyMessageType.LoginMessage:
+                    case LobbyMessageType.Login:
                         tempAbortStringForExceptionStackReportAt = "LobbyMessageType.Login";
 
                         //Read in Username and Password
@@ -710,7 +710,7 @@ public class Base_LobbyServer
                         if (!_dbquery.IsValidGameVersion(versionNumber, modChecksum))
                         {
                             responseMessage = new NetworkPacket();
-                            responseMessage.Write(LobbyMessageType.UpdateRequired);
+                            responseMessage.Write(LobbyMessageType.OutdatedVersion);
                             this._sendMessageToClient(playerID, responseMessage, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
                             responseMessage.Dispose();
                             return;
@@ -721,14 +721,14 @@ public class Base_LobbyServer
                         if (_playerList.Players.ContainsKey(username))
                         {
                             responseMessage = new NetworkPacket();
-                            responseMessage.Write(LobbyMessageType.AlreadyLoggedIn);
+                            responseMessage.Write(LobbyMessageType.LoggedInAlready);
                             _sendMessageToClient(playerID, responseMessage, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
                             responseMessage.Dispose();
                             return;
                         }
 
                         userID = -1;
-                        LobbyMessageType response = _dbquery.AuthenticateUser(username, password, true, ref userID);
+                        LobbyMessageType response = _dbquery.AuthenticateUser(username, password, true, out userID);
 
                         switch (userID)
                         {
@@ -748,7 +748,7 @@ public class Base_LobbyServer
 
                                 //Build Notify Users Message And Send it
                                 responseMessage = new NetworkPacket();
-                                responseMessage.Write(LobbyMessageType.CreatePlayer);
+                                responseMessage.Write(LobbyMessageType.UserLogon);
                                 responseMessage.Write(playerObject.PlayerID);
                                 responseMessage.Write(playerObject.Username);
                                 responseMessage.Write(playerObject.Wins);
@@ -957,7 +957,7 @@ public class Base_LobbyServer
                         responseMessage = new NetworkPacket();
                         responseMessage.Write(LobbyMessageType.ChallengeAccepted);
                         responseMessage.Write(newGameID);
-                        responseMessage.Write(ClientRole.Player1);                        
+                        responseMessage.Write(ClientRole.Challenger);                        
                         this._sendMessageToClient(challengingPlayer.PlayerID, responseMessage, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
                         responseMessage.Dispose();
 
@@ -965,7 +965,7 @@ public class Base_LobbyServer
                         responseMessage = new NetworkPacket();
                         responseMessage.Write(LobbyMessageType.ChallengeAccepted);
                         responseMessage.Write(newGameID);
-                        responseMessage.Write(ClientRole.Player2);                        
+                        responseMessage.Write(ClientRole.Challengee);                        
                         this._sendMessageToClient(challengedPlayer.PlayerID, responseMessage, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
                         responseMessage.Dispose();
 

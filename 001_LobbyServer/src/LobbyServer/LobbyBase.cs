@@ -10,7 +10,7 @@ namespace LobbyServer
 									   ChallengePlayerToGame, ChallengeAlreadyIssuedToPlayer, ChallengeTargetAlreadyChallenging, 
 									   ChallengeDenied, ChallengeAccepted, ChallengeCancelled, ChallengeTargetNotLoggedIn, ChallengeTimedOut,
 									   UserLogon, UserLogoff, PlayerPreferences, CurrentUserList, ServerKick, AuthenticatedOnly, 
-									   SystemMessage, MismatchedModChecksum, CurrentInGamePlayerList};
+									   SystemMessage, MismatchedModChecksum, CurrentInGamePlayerList, PlayerGoingToGame, Status};
 
 	/// <summary>
 	/// Sixteen colour names numbered 0 to 15 by position.

@@ -418,6 +418,8 @@ namespace SI_MiddleTier
 
 			object[] lst = this._dbquery.GetRows("Game", "Game_Status", "started", 
 				new string[] {"GameID", "Game_Status", "Game_StartTime", "Game_GameTypeID", "Game_Challenger_UserID", "Game_Challenged_UserID"});
+			if (lst==null)
+				return new MiddleTier.GameList[0];
 
 			MiddleTier.GameList[] activeGames = new MiddleTier.GameList[lst.Length];
 			int count = 0;

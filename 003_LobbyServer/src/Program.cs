@@ -1,0 +1,19 @@
+using System;
+
+/// <summary>
+/// The lobby server's start: its messages go to the console, and Enter shuts it down.
+/// </summary>
+public class ConsoleLobbyServer : Base_LobbyServer
+{
+	public override void WriteTextToChatArea(string textToWrite)
+	{
+		Console.WriteLine(textToWrite);
+	}
+
+	public static void Main()
+	{
+		ConsoleLobbyServer lobbyServer = new ConsoleLobbyServer();
+		Console.ReadLine();
+		lobbyServer.ShutDown();
+	}
+}
