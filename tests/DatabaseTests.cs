@@ -91,6 +91,9 @@ public class DatabaseTests : IDisposable
 		Assert.Equal(new int[] {game}, _db.GetPlayersActiveGames(b));
 		Assert.Contains(_db.GetActiveGames(), g => g.ID == game && g.ChallengerUserID == a && g.ChallengedUserID == b);
 		Assert.Contains(_db.GetActiveGames(1), g => g.ID == game);
+		new DBQuery("telvalix").UpdateRow("Game", "GameID", game.ToString(), new string[] {"Game_StartTime"}, new string[] {DBQuery.LITERAL("NOW() - INTERVAL 3 DAY")});
+		Assert.Contains(_db.GetActiveGames(5), g => g.ID == game);
+		Assert.DoesNotContain(_db.GetActiveGames(2), g => g.ID == game);
 		MiddleTier.GameList info = _db.GetGameInfo(game);
 		Assert.Equal("started", info.Status);
 		Assert.Equal(0, _db.GetGameInfo(-5).ID);
