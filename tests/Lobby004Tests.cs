@@ -30,7 +30,9 @@ public class Lobby004Tests : LobbyTestBase
 		Assert.Equal(_db.FindUser(name), packet.Read(typeof(int)));
 		Assert.Equal(2500, packet.Read(typeof(int)));
 		packet = client.Expect(LobbyMessageType.CurrentUserList);
-		Assert.Equal(2, CountUsers(packet));
+		string users = ReadUsers(packet);
+		Assert.Contains(otherName + "=prefs;", users);
+		Assert.Contains(name + "=prefs;", users);
 		other.Expect(LobbyMessageType.UserLogon);
 		packet = other.Expect(LobbyMessageType.UserLogon);
 		packet.Read(typeof(int));
@@ -39,16 +41,17 @@ public class Lobby004Tests : LobbyTestBase
 		client.Expect(LobbyMessageType.CurrentInGamePlayerList);
 	}
 
-	private static int CountUsers(NetworkPacket packet)
+	// The user list as "name=preferences;" for each player.
+	private static string ReadUsers(NetworkPacket packet)
 	{
-		int count = 0;
-		for (; packet.Position < packet.Length; count++)
+		string all = "";
+		while (packet.Position < packet.Length)
 		{
-			packet.Read(typeof(int)); packet.ReadString();
+			packet.Read(typeof(int)); all += packet.ReadString() + "=";
 			packet.Read(typeof(int)); packet.Read(typeof(int)); packet.Read(typeof(int)); packet.Read(typeof(int));
-			packet.Read(typeof(bool)); packet.ReadString();
+			packet.Read(typeof(bool)); all += packet.ReadString() + ";";
 		}
-		return count;
+		return all;
 	}
 
 	[Fact]
@@ -184,15 +187,7 @@ public class Lobby004Tests : LobbyTestBase
 		packet.Read(typeof(int));
 		Assert.Equal("blue", packet.ReadString());
 		TestClient b = Login(out string bName);
-		packet = b.Expect(LobbyMessageType.CurrentUserList);
-		string all = "";
-		while (packet.Position < packet.Length)
-		{
-			packet.Read(typeof(int)); all += packet.ReadString() + "=";
-			packet.Read(typeof(int)); packet.Read(typeof(int)); packet.Read(typeof(int)); packet.Read(typeof(int));
-			packet.Read(typeof(bool)); all += packet.ReadString() + ";";
-		}
-		Assert.Contains(aName + "=blue;", all);
+		Assert.Contains(aName + "=blue;", ReadUsers(b.Expect(LobbyMessageType.CurrentUserList)));
 	}
 
 	[Fact]
