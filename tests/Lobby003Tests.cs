@@ -85,17 +85,6 @@ public class Lobby003Tests : LobbyTestBase
 	}
 
 	[Fact]
-	public void ChallengeDenied()
-	{
-		TestClient a = Login(out string aName);
-		TestClient b = Login(out string bName);
-		Challenge(a, b, bName);
-		b.Send(LobbyMessageType.ChallengeDenied);
-		a.Expect(LobbyMessageType.ChallengeDenied);
-		Challenge(b, a, aName);
-	}
-
-	[Fact]
 	public void ChallengeAccepted()
 	{
 		TestClient a = Login(out string aName);

@@ -126,4 +126,16 @@ public abstract class LobbyTestBase : IDisposable
 		from.Send(LobbyServer.LobbyMessageType.ChallengePlayerToGame, toName, 1, false, 0u);
 		to.Expect(LobbyServer.LobbyMessageType.ChallengePlayerToGame);
 	}
+
+	// Runs against each edition.
+	[Xunit.Fact]
+	public void ChallengeDenied()
+	{
+		TestClient a = Login(out string aName);
+		TestClient b = Login(out string bName);
+		Challenge(a, b, bName);
+		b.Send(LobbyServer.LobbyMessageType.ChallengeDenied);
+		a.Expect(LobbyServer.LobbyMessageType.ChallengeDenied);
+		Challenge(b, a, aName);
+	}
 }
