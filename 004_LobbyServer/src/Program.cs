@@ -19,5 +19,7 @@ public class ConsoleLobbyServer : Base_LobbyServer
         ConsoleLobbyServer lobbyServer = new ConsoleLobbyServer();
         Console.ReadLine();
         lobbyServer.ShutDown();
+        // The game-server connect threads may still be retrying; they do not hold the program open.
+        Environment.Exit(0);
     }
 }
