@@ -79,7 +79,7 @@ public class SI_Registry
 		return ret;
 	}
 	
-	public void SetRegistryValue(string keyName, string keyValue)
+	public bool SetRegistryValue(string keyName, string keyValue)
 	{
 		try
 		{
@@ -94,7 +94,9 @@ public class SI_Registry
 				foreach (string path in paths)
 				{
 					RegistryKey subKey = _regKey.OpenSubKey(path, true);
+					RegistryKey parentKey = _regKey;
 					_regKey = (subKey != null) ? subKey : _regKey.CreateSubKey(path);
+					parentKey.Close();
 				}
 			}
 			if(_regKey != null)
@@ -103,10 +105,15 @@ public class SI_Registry
 				_regKey.Flush();
 				// The key is closed after each call; the next call reopens it.
 				_regKey.Close();
+				return true;
 			}
+			return false;
 		}
 		catch
 		{
+			if(_regKey != null)
+				_regKey.Close();
+			return false;
 		}
 	}
 	
@@ -118,9 +125,8 @@ public class SI_Registry
 			_setSubPathForRegKey(ref keyName);
 			if(_regKey != null)
 			{
-				// A missing value makes GetValue return null. The resulting exception is caught,
-				// so the caller gets String.Empty.
-				val = _regKey.GetValue(keyName).ToString();
+				// A missing value reads as String.Empty.
+				val = _regKey.GetValue(keyName, String.Empty).ToString();
 				_regKey.Close();
 			}
 			if(val == null)
@@ -147,6 +153,8 @@ public class SI_Registry
 		}
 		catch
 		{
+			if(_regKey != null)
+				_regKey.Close();
 			return false;
 		}
 	}
