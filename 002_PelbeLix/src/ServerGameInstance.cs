@@ -224,7 +224,10 @@ namespace PelbeLix
 			if ( key == "" )
 				return;
 
-			_stateCache[ key ] = cacheValue;
+			lock( _stateCache.SyncRoot )
+			{
+				_stateCache[ key ] = cacheValue;
+			}
 		}
 
 		public void RemoveStateCache( string key )
@@ -260,7 +263,10 @@ namespace PelbeLix
 		/// </summary>
 		public void AddPlayerToGame( string username, AttachedClient client )
 		{
-			_attachedClients.Add( username, client );
+			lock( _attachedClients.SyncRoot )
+			{
+				_attachedClients.Add( username, client );
+			}
 		}	
 
 		/// <summary>
@@ -269,11 +275,18 @@ namespace PelbeLix
 		/// </summary>
 		public  void RemovePlayerFromGame( string username)
 		{
-			_attachedClients.Remove( username );
+			// The game table is locked first, as GetGameInstanceForAttachedClient does.
+			lock ( Base_GameServer.GameInstances )
+			{
+				lock( _attachedClients.SyncRoot )
+				{
+					_attachedClients.Remove( username );
+				}
 
 
-			if ( _attachedClients.Count == 0 )			
-				Base_GameServer.GameInstances.Remove( GameID );
+				if ( _attachedClients.Count == 0 )			
+					Base_GameServer.GameInstances.Remove( GameID );
+			}
 		}
 
 		public void SendGameActionToAllOtherPlayersInGame( AttachedClient attachedClient, int gameMessageNumber, string key, string gameActionString, string gameStateConfirmationString, Server gameServer )
@@ -472,15 +485,16 @@ namespace PelbeLix
 
 			// DestroyClient can throw, for example when the player has already disconnected. The
 			// error is logged and the removal above still stands.
+			NetworkPacket dummyPacket = new Microsoft.DirectX.DirectPlay.NetworkPacket();
 			try
 			{
-				NetworkPacket dummyPacket = new Microsoft.DirectX.DirectPlay.NetworkPacket();
 				gameServer.DestroyClient(attachedClient.PlayerID, dummyPacket);
 			}
 			catch
 			{
 				Base_GameServer.BaseGameServer.LogMessage( "ERROR:  We tried to destroy a client (PlayerID=" + attachedClient.PlayerID + ", but we encountered an error."  );
 			}
+			dummyPacket.Dispose();
 		}
 	}
 }
