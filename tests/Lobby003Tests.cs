@@ -82,6 +82,8 @@ public class Lobby003Tests : LobbyTestBase
 		c.Expect(LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
 		c.Send(LobbyMessageType.ChallengePlayerToGame, aName, 1, false);
 		c.Expect(LobbyMessageType.ChallengeTargetAlreadyChallenging);
+		a.Send(LobbyMessageType.ChallengePlayerToGame, cName, 1, false);
+		a.Expect(LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
 	}
 
 	[Fact]
@@ -106,10 +108,13 @@ public class Lobby003Tests : LobbyTestBase
 	{
 		TestClient a = Login(out string aName);
 		TestClient b = Login(out string bName);
+		TestClient c = Login(out string cName);
+		Challenge(a, b, bName);
 		b.Dispose();
 		NetworkPacket packet = a.Expect(LobbyMessageType.UserLogoff);
 		packet.Read(typeof(int));
 		Assert.Equal(bName, packet.ReadString());
+		Challenge(c, a, aName);
 	}
 
 	[Fact]

@@ -120,7 +120,7 @@ public class Base_LobbyServer
 		}
 		catch (InvalidDeviceAddressException) 
 		{
-			return;
+			throw;
 		}
 
 		WriteTextToChatArea("Server has started.");
@@ -159,10 +159,10 @@ public class Base_LobbyServer
 					
 		// tell the player that they've been booted...
 		_lobbyServer.SendTo(playerID, packet, 0, SendFlags.NoComplete | SendFlags.Guaranteed);
-		packet.Dispose();
 
 		// Kick the player off the server.
 		_lobbyServer.DestroyClient(playerID, packet);
+		packet.Dispose();
 		
 		// tell all the other players that someone logged off...
 		this._tellAllPlayersAboutUserLogoff(playerID, playerToKick.Username);
@@ -368,6 +368,8 @@ public class Base_LobbyServer
 				case LobbyMessageType.MessageToAll:
 					sendingPlayerID = e.Message.SenderID;
 					string chatMessage = e.Message.ReceiveData.ReadString();
+					if(!this._playerList.PlayerIDExists(sendingPlayerID))
+						break;
 					responsePacket = new NetworkPacket();
 					responsePacket.Write(LobbyMessageType.MessageToAll);
 					responsePacket.Write(sendingPlayerID);
@@ -385,8 +387,8 @@ public class Base_LobbyServer
 					username = e.Message.ReceiveData.ReadString();
 					chatMessage = e.Message.ReceiveData.ReadString();
 					
-					// see if the player that's destination for this chat exists...
-					if(_playerList.Players.ContainsKey(username))
+					// see if the player that's destination for this chat exists (and the sender is logged in)...
+					if(_playerList.Players.ContainsKey(username) && this._playerList.PlayerIDExists(sendingPlayerID))
 					{
 						// see who he is...
 						PlayerObject targetChatGuy = (PlayerObject)_playerList.Players[username];
@@ -442,6 +444,13 @@ public class Base_LobbyServer
 							PlayerObject challengedPlayer = (PlayerObject)this._playerList.Players[challengedUsername];
 							int challengedPlayerID = challengedPlayer.PlayerID;
 							PlayerObject challengingPlayer = this._playerList.GetPlayerByID(sendingPlayerID);
+
+							// the challenger has only one pending outstanding challenge at a time too...
+							if(ChallengeInfo.isPlayerAlreadyChallengingSomeone(challengingPlayer.Username))
+							{
+								this._rejectChallenge_AlreadyChallenged(sendingPlayerID, challengedUsername);
+								break;
+							}
 							
 							// construct packet and send down to the other player...
 							responsePacket = new NetworkPacket();
@@ -563,15 +572,24 @@ public class Base_LobbyServer
 	// see if we lost a player...			
 	private void PlayerLeft(object sender, Microsoft.DirectX.DirectPlay.PlayerDestroyedEventArgs e)
 	{
-		if(this._playerList.PlayerIDExists(e.Message.PlayerID))
+		// the same lock as DataReceive...
+		lock(this)
 		{
-			PlayerObject playerToRemove = this._playerList.GetPlayerByID(e.Message.PlayerID);
-			string playerName = playerToRemove.Username;
-			this.WriteTextToChatArea(playerName + " has logged off.");
-	
-			this.RemoveUser(e.Message.PlayerID);
-			if(this._playerList.Players.Count > 0)
-				this._tellAllPlayersAboutUserLogoff(e.Message.PlayerID, playerName);
+			if(this._playerList.PlayerIDExists(e.Message.PlayerID))
+			{
+				PlayerObject playerToRemove = this._playerList.GetPlayerByID(e.Message.PlayerID);
+				string playerName = playerToRemove.Username;
+				this.WriteTextToChatArea(playerName + " has logged off.");
+
+				// his challenges, made or received, go with him...
+				ChallengeInfo challenge;
+				while((challenge = ChallengeInfo.GetChallengeForPlayer(playerName)) != null)
+					ChallengeInfo.CancelChallenge(challenge);
+		
+				this.RemoveUser(e.Message.PlayerID);
+				if(this._playerList.Players.Count > 0)
+					this._tellAllPlayersAboutUserLogoff(e.Message.PlayerID, playerName);
+			}
 		}
 	}
 
