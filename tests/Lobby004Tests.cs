@@ -116,6 +116,8 @@ public class Lobby004Tests : LobbyTestBase
 		c.Expect(LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
 		c.Send(LobbyMessageType.ChallengePlayerToGame, aName, 1, false, 0u);
 		c.Expect(LobbyMessageType.ChallengeTargetAlreadyChallenging);
+		a.Send(LobbyMessageType.ChallengePlayerToGame, cName, 1, false, 0u);
+		a.Expect(LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
 	}
 
 	[Fact]
@@ -200,11 +202,42 @@ public class Lobby004Tests : LobbyTestBase
 		TestClient a = Login(out string aName);
 		TestClient b = Login(out string bName);
 		_lobby.KickPlayer((PlayerObject)_lobby._playerList.Players[bName]);
-		b.Expect(LobbyMessageType.PlayerGoingToGame);
+		b.Expect(LobbyMessageType.ServerKick);
 		Assert.True(b.Terminated.WaitOne(5000));
 		NetworkPacket packet = a.Expect(LobbyMessageType.UserLogoff);
 		packet.Read(typeof(int));
 		Assert.Equal(bName, packet.ReadString());
+	}
+
+	// Counts the lobby's attempts to reach the game server.
+	private class CountingLobby : Base_LobbyServer
+	{
+		public int Attempts;
+
+		public CountingLobby() : base(true)
+		{
+		}
+
+		public override void WriteTextToChatArea(string textToWrite)
+		{
+			if (textToWrite == "Attempting to connect to game server...")
+				Attempts++;
+		}
+	}
+
+	[Fact]
+	public void GameServerDown_OneConnectLoop()
+	{
+		_lobby.ShutDown();
+		CountingLobby lobby = new CountingLobby();
+		_lobby = lobby;
+		TestClient a = Login(out string aName);
+		// The first attempt fails at once and its loop waits 5 seconds; a message meanwhile starts no other.
+		System.Threading.Thread.Sleep(1000);
+		a.Send(LobbyMessageType.MessageToAll, "hello");
+		a.Expect(LobbyMessageType.MessageToAll);
+		System.Threading.Thread.Sleep(500);
+		Assert.Equal(1, lobby.Attempts);
 	}
 
 	[Fact]

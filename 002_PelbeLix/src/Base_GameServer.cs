@@ -71,7 +71,7 @@ public class Base_GameServer
 		}
 		catch ( InvalidDeviceAddressException )
 		{
-			return;
+			throw;
 		}
 		LogMessage( "Server has started." );
 

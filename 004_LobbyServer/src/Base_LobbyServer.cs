@@ -141,7 +141,7 @@ public class Base_LobbyServer
             }
             catch (InvalidDeviceAddressException)
             {
-                return;
+                throw;
             }
             WriteTextToChatArea("Server has started.");
             //Start Server
@@ -243,11 +243,11 @@ public class Base_LobbyServer
 
 
         NetworkPacket packetToSend = new NetworkPacket();
-        packetToSend.Write(LobbyMessageType.PlayerGoingToGame);
+        packetToSend.Write(LobbyMessageType.ServerKick);
         _sendMessageToClient(playerID, packetToSend, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
-        packetToSend.Dispose();
 
         _lobbyServer.DestroyClient(playerID, packetToSend);
+        packetToSend.Dispose();
 
         // Tell The Other People...
         if (sendLogoffMessageToOtherPlayers) this._tellAllPlayersAboutUserLogoff(playerID, playerToDestroy.Username);
@@ -465,6 +465,7 @@ public class Base_LobbyServer
                 System.Threading.Thread.Sleep(5000);
             }
         }
+        _tryingToConnectToGameServer = false;
     }
 
 
@@ -476,6 +477,7 @@ public class Base_LobbyServer
         _waitingForResponse = true;
         _tryingToConnectToGameServer = true;
 
+        if (_gameServerClient != null) _gameServerClient.Dispose();
         _gameServerClient = new Client(InitializeFlags.DisableParameterValidation);
         _gameServerClient.ConnectComplete += new ConnectCompleteEventHandler(this._connectComplete);
 
@@ -509,7 +511,6 @@ public class Base_LobbyServer
         }
 
         _gameServerClient.ConnectComplete -= new ConnectCompleteEventHandler(this._connectComplete);
-        _tryingToConnectToGameServer = false;
     }
 
 
@@ -550,6 +551,7 @@ public class Base_LobbyServer
         _gameServerClient.Receive -= new ReceiveEventHandler(this._dataReceiveFromGameServer);
         _gameServerClient.SessionTerminated -= new SessionTerminatedEventHandler(this._serverDisconnectFromGameServer);
 
+        _tryingToConnectToGameServer = true;
         _connectedToGameServer = false;
         this._connectToGameServerAndShakeHands();
     }
@@ -578,7 +580,7 @@ public class Base_LobbyServer
             case GameMessageType.CurrentInGamePlayerList:
                 lock (_playerListInGameServer)
                 {
-                    _playerListInGameServer = new PlayerList();
+                    _playerListInGameServer.Players.Clear();
 
                     while (networkPacket.Position < networkPacket.Length)
                     {
@@ -600,6 +602,7 @@ public class Base_LobbyServer
                 this.WriteTextToChatArea("Recieved CurrentInGamePlayerList from Game Server.");
                 outputPacket = _buildInGamePlayerList();
                 _sendMessageToClient(0, outputPacket, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
+                outputPacket.Dispose();
                 break;
 			
             default:
@@ -613,7 +616,7 @@ public class Base_LobbyServer
     {
         NetworkPacket outputPacket = _buildInGamePlayerList();
         _sendMessageToClient(playerID, outputPacket, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
-        
+        outputPacket.Dispose();
     }
 
 
@@ -848,6 +851,13 @@ public class Base_LobbyServer
 
                                 PlayerObject challengingPlayerObject = _playerList.GetPlayerByID(playerID);
 
+                                // The challenger has only one open challenge at a time too.
+                                if (ChallengeInfo.isPlayerAlreadyChallengingSomeone(challengingPlayerObject.Username))
+                                {
+                                    this._rejectChallenge_AlreadyChallenged(playerID, challengedUsername);
+                                    break;
+                                }
+
                                 returnMessage = new NetworkPacket();
                                 returnMessage.Write(LobbyMessageType.ChallengePlayerToGame);
                                 returnMessage.Write(challengingPlayerObject.Username);
@@ -1035,10 +1045,14 @@ public class Base_LobbyServer
             throw ex;
         }
 
-        if (!this._connectedToGameServer && !this._tryingToConnectToGameServer)
+        lock (this)
         {
-            Thread connectToGameServer = new Thread(this._connectToGameServerAndShakeHands);
-            connectToGameServer.Start();
+            if (!this._connectedToGameServer && !this._tryingToConnectToGameServer)
+            {
+                this._tryingToConnectToGameServer = true;
+                Thread connectToGameServer = new Thread(this._connectToGameServerAndShakeHands);
+                connectToGameServer.Start();
+            }
         }
     }
 
@@ -1048,15 +1062,19 @@ public class Base_LobbyServer
         string logoffUsername = "";
         try
         {
-            if (_playerList.PlayerIDExists(e.Message.PlayerID))
+            // The same lock as DataReceive.
+            lock (this)
             {
-                this._cancelAnyOutstandingChallengesForPlayer(e.Message.PlayerID);
+                if (_playerList.PlayerIDExists(e.Message.PlayerID))
+                {
+                    this._cancelAnyOutstandingChallengesForPlayer(e.Message.PlayerID);
 
-                logoffUsername = _playerList.GetPlayerByID(e.Message.PlayerID).Username;
-                this.WriteTextToChatArea(logoffUsername + " has logged off.");
-                RemoveUser(e.Message.PlayerID);
-                if (_playerList.Players.Count > 0)
-                    _tellAllPlayersAboutUserLogoff(e.Message.PlayerID, logoffUsername);
+                    logoffUsername = _playerList.GetPlayerByID(e.Message.PlayerID).Username;
+                    this.WriteTextToChatArea(logoffUsername + " has logged off.");
+                    RemoveUser(e.Message.PlayerID);
+                    if (_playerList.Players.Count > 0)
+                        _tellAllPlayersAboutUserLogoff(e.Message.PlayerID, logoffUsername);
+                }
             }
         }
         catch (Exception x)
