@@ -72,7 +72,7 @@ public class Base_LobbyServer
 	public void SendUserListToClient(int playerIDToUpdate)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.CurrentUserList);
+		packet.Write(LobbyMessageType.CurrentUserList);
 
 		foreach (string username in this._playerList.Players.Keys)
 		{
@@ -247,7 +247,7 @@ public class Base_LobbyServer
 	private void _rejectChallenge_AlreadyChallenged(int challengingPlayerID,  string challengedUserName)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
+		packet.Write(LobbyMessageType.ChallengeAlreadyIssuedToPlayer);
 
 		this.WriteTextToChatArea(this._playerList.GetPlayerByID(challengingPlayerID).Username +
 			" tried to challenge " + challengedUserName + " but that player is already being challenged.");
@@ -261,7 +261,7 @@ public class Base_LobbyServer
 	private void _rejectChallenge_AlreadyChallenging(int challengingPlayerID, string challengedUserName)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeTargetAlreadyChallenging);
+		packet.Write(LobbyMessageType.ChallengeTargetAlreadyChallenging);
 
 		this.WriteTextToChatArea(this._playerList.GetPlayerByID(challengingPlayerID).Username +
 			" tried to challenge " + challengedUserName + " but that player is already challenging someone else.");
@@ -275,7 +275,7 @@ public class Base_LobbyServer
 	private void _rejectChallenge_TargetNotLoggedIn(int challengingPlayerID, string challengedUserName)
 	{
 		NetworkPacket packet = new NetworkPacket();
-		packet.Write((LobbyMessageType)LobbyMessageType.ChallengeTargetNotLoggedIn);
+		packet.Write(LobbyMessageType.ChallengeTargetNotLoggedIn);
 
 		this.WriteTextToChatArea(this._playerList.GetPlayerByID(challengingPlayerID).Username +
 			" tried to challenge " + challengedUserName + " + but they weren't logged in.");
