@@ -224,9 +224,6 @@ public class Base_LobbyServer
 	{
 		if(_playerList.Players.ContainsKey(challengedPlayerUsername))
 		{
-			PlayerObject challengedPlayer = (PlayerObject)this._playerList.Players[challengedPlayerUsername];
-			int challengedPlayerID = challengedPlayer.PlayerID;
-
 			// see if we find the player in the list of ChallengeInfo's...
 			if(ChallengeInfo.isPlayerAlreadyBeingChallenged(challengedPlayerUsername)) // guy is already being challenged
 				return challengedPlayerStatus.AlreadyChallenged;
@@ -527,9 +524,8 @@ public class Base_LobbyServer
 					}
 					
 					// pull up the game id, accept the game in the db, and send out the messages...
-					bool atGunpoint = false;
 					int newGameID = this._dbquery.CreateNewGame(challengingPlayer.UserID, challengedPlayer.UserID,
-						this._gameTypeID, atGunpoint);
+						this._gameTypeID, false);
 
 					// send down to challengingPlayer...
 					responsePacket = new NetworkPacket();

@@ -361,9 +361,6 @@ public class Base_LobbyServer
     {
         if (_playerList.Players.ContainsKey(challengedPlayerUsername))
         {
-            PlayerObject challengedPlayer = (PlayerObject)_playerList.Players[challengedPlayerUsername];
-            int challengedPlayerID = challengedPlayer.PlayerID;
-
             if (ChallengeInfo.isPlayerAlreadyBeingChallenged(challengedPlayerUsername))
                 return Base_LobbyServer.challengedPlayerStatus.AlreadyChallenged;
             else if (ChallengeInfo.isPlayerAlreadyChallengingSomeone(challengedPlayerUsername))
@@ -492,8 +489,6 @@ public class Base_LobbyServer
         _gameAppDesc.GuidApplication = new Guid(GameServerGuid);
         _gameAppDesc.Flags = SessionFlags.ClientServer | SessionFlags.NoDpnServer;
 
-        DateTime serverConnectStart = DateTime.Now.AddSeconds(ServerConnectTimeout);
-      
         try
         {
             _gameServerClient.Connect(_gameAppDesc, _localAddress, _gameServerAddress, null, 0);
@@ -957,11 +952,7 @@ public class Base_LobbyServer
                             return;
                         }
 
-                        destinationPlayerID = challengingPlayer.PlayerID;
-
-                        bool newBool = false;
-
-                        int newGameID = _dbquery.CreateNewGame(challengingPlayer.UserID, challengedPlayer.UserID, _gameTypeID, newBool);
+                        int newGameID = _dbquery.CreateNewGame(challengingPlayer.UserID, challengedPlayer.UserID, _gameTypeID, false);
 
                         // Send the challenger the game ID.  This also gives the client the role of Player 1.
                         responseMessage = new NetworkPacket();
