@@ -415,13 +415,13 @@ namespace PelbeLix
 		/// Only the first client whose UserID matches is considered. An observer with that UserID
 		/// sets neither flag.
 		/// </summary>
-		public void PlayerDeclaredEndTurn( int playerID )
+		public void PlayerDeclaredEndTurn( int userID )
 		{
 			lock( _attachedClients.SyncRoot )
 			{
 				foreach ( AttachedClient ac in _attachedClients.Values )
 				{
-					if ( ac.UserID == playerID )
+					if ( ac.UserID == userID )
 					{
 						if ( ac.ClientRole == ClientRole.Challenger )
 							_challengerDeclaredEndTurn = true;
@@ -439,25 +439,25 @@ namespace PelbeLix
 		/// declaration can be consumed only once. Calling this before the other player declares
 		/// loses any declaration already recorded.
 		/// </summary>
-		public bool OtherPlayerConfirmedEndTurn( int playerID )
+		public bool OtherPlayerConfirmedEndTurn( int userID )
 		{
 			bool returnValue = false;
 			lock( _attachedClients.SyncRoot )
 			{
 				foreach ( AttachedClient ac in _attachedClients.Values )
 				{
-					if ( ac.UserID == playerID &&
+					if ( ac.UserID == userID &&
 						ac.ClientRole == ClientRole.Challenger &&
 						_challengeeDeclaredEndTurn )
 						returnValue = true;
-					else if ( ac.UserID == playerID &&
+					else if ( ac.UserID == userID &&
 						ac.ClientRole == ClientRole.Challengee &&
 						_challengerDeclaredEndTurn )
 						returnValue = true;
 				}
 			}
 
-			// The flags reset here even when playerID matches no attached client.
+			// The flags reset here even when userID matches no attached client.
 			_challengerDeclaredEndTurn = false;
 			_challengeeDeclaredEndTurn = false;
 			return returnValue;

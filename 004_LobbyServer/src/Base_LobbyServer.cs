@@ -478,12 +478,12 @@ public class Base_LobbyServer
         _gameServerClient = new Client(InitializeFlags.DisableParameterValidation);
         _gameServerClient.ConnectComplete += new ConnectCompleteEventHandler(this._connectComplete);
 
-        Address _gameServerAddress = new Address();
-        _gameServerAddress.ServiceProvider = Address.ServiceProviderTcpIp;
-        
-        Address _localAddress = new Address(hostaddress);
+        Address _localAddress = new Address();
         _localAddress.ServiceProvider = Address.ServiceProviderTcpIp;
-        _localAddress.AddComponent(Address.KeyPort, GameServerPort);
+        
+        Address _gameServerAddress = new Address(hostaddress);
+        _gameServerAddress.ServiceProvider = Address.ServiceProviderTcpIp;
+        _gameServerAddress.AddComponent(Address.KeyPort, GameServerPort);
 
         ApplicationDescription _gameAppDesc = new ApplicationDescription();
         _gameAppDesc.GuidApplication = new Guid(GameServerGuid);
@@ -491,7 +491,7 @@ public class Base_LobbyServer
 
         try
         {
-            _gameServerClient.Connect(_gameAppDesc, _localAddress, _gameServerAddress, null, 0);
+            _gameServerClient.Connect(_gameAppDesc, _gameServerAddress, _localAddress, null, 0);
         }
         catch (Exception)
         {
@@ -667,11 +667,11 @@ public class Base_LobbyServer
             int destinationPlayerID;
             uint challengeLocationOrActionID = 0;
             string username;
-            string password, versionNumber, modChecksum;
+            string password, gameName, gameVersion;
             PlayerObject po;
 
-            //preferences
-            bool preferencesLoadedForEachSession;
+            //demo client and preferences
+            bool isUsingDemoClient;
             string playerPreferencesString = "";
 
             string challengingUserName = "";
@@ -693,9 +693,9 @@ public class Base_LobbyServer
                         playerID = e.Message.SenderID;
                         username = e.Message.ReceiveData.ReadString();
                         password = e.Message.ReceiveData.ReadString();
-                        versionNumber = e.Message.ReceiveData.ReadString();
-                        modChecksum = e.Message.ReceiveData.ReadString();
-                        preferencesLoadedForEachSession = (bool)e.Message.ReceiveData.Read(typeof(bool));
+                        gameName = e.Message.ReceiveData.ReadString();
+                        gameVersion = e.Message.ReceiveData.ReadString();
+                        isUsingDemoClient = (bool)e.Message.ReceiveData.Read(typeof(bool));
                         try
                         {
                             playerPreferencesString = e.Message.ReceiveData.ReadString();
@@ -705,7 +705,7 @@ public class Base_LobbyServer
                             playerPreferencesString = "";
                         }
 
-                        if (!_dbquery.IsValidGameVersion(versionNumber, modChecksum))
+                        if (!_dbquery.IsValidGameVersion(gameName, gameVersion))
                         {
                             responseMessage = new NetworkPacket();
                             responseMessage.Write(LobbyMessageType.OutdatedVersion);
@@ -741,7 +741,7 @@ public class Base_LobbyServer
                                 break;
 
                             default:
-                                PlayerObject playerObject = this._createPlayerObjectForPlayer(playerID, username, userID, playerPreferencesString, preferencesLoadedForEachSession);
+                                PlayerObject playerObject = this._createPlayerObjectForPlayer(playerID, username, userID, playerPreferencesString, isUsingDemoClient);
                                 this.HandleSynchForLoggedInUser(playerObject);
 
                                 //Build Notify Users Message And Send it
@@ -972,10 +972,10 @@ public class Base_LobbyServer
 
                         //notify both players
                         challengedUsername = challengedPlayer.Username;
-                        int challengedUserID = challengedPlayer.PlayerID;
+                        int challengedPlayerID = challengedPlayer.PlayerID;
 
                         challengingUserName = challengingPlayer.Username;
-                        int challengingUserID = challengingPlayer.PlayerID;
+                        int challengingPlayerID = challengingPlayer.PlayerID;
 
                         // Remove them from the list of people who are logged in IN LOBBY.  We have to override the message
                         // here because we did not manually remove them in the lobby when they accepted the challenge.
@@ -986,8 +986,8 @@ public class Base_LobbyServer
                         this._sendSystemMessageToAllClients(challengedUsername + " has accepted a challenge from " + challengingUserName + ".");
 
                         //tell the public in the lobby to remove the users...
-                        _tellAllPlayersAboutUserLogoff(challengingUserID, challengingUserName);
-                        _tellAllPlayersAboutUserLogoff(challengedUserID, challengedUsername);
+                        _tellAllPlayersAboutUserLogoff(challengingPlayerID, challengingUserName);
+                        _tellAllPlayersAboutUserLogoff(challengedPlayerID, challengedUsername);
                         
                         ChallengeInfo.Challenges.Remove(challengingPlayer.Username.ToLower());
                         this.WriteTextToChatArea(challengedPlayer.Username + " has accepted a challenge from " + challengingPlayer.Username + ".");
@@ -1014,8 +1014,8 @@ public class Base_LobbyServer
                             this._sendMessageToClient(0, returnMessage, PacketTimoutDuration, SendFlags.Guaranteed | SendFlags.NoLoopback);
                             returnMessage.Dispose();
 
-                            challengedPlayer = this._playerList.GetPlayerByID(playerID);
-                            challengedPlayer.PreferencesString = playerPreferencesString;
+                            po = this._playerList.GetPlayerByID(playerID);
+                            po.PreferencesString = playerPreferencesString;
                         }
                         break;
                     #endregion
