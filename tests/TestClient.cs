@@ -9,8 +9,6 @@ using Microsoft.DirectX.DirectPlay;
 /// </summary>
 public class TestClient : IDisposable
 {
-	public const string LobbyGuid = "{CF102364-2677-4a22-9009-BC86CF368A06}";
-
 	private Client _client = new Client(InitializeFlags.DisableParameterValidation);
 	private BlockingCollection<NetworkPacket> _received = new BlockingCollection<NetworkPacket>();
 	public ManualResetEvent Terminated = new ManualResetEvent(false);
