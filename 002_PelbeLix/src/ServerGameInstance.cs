@@ -383,7 +383,7 @@ namespace PelbeLix
 					{
 						gameServer.SendTo( attachedClient.PlayerID, __packetToSend, 0, SendFlags.NoLoopback | SendFlags.Guaranteed );
 					}
-					catch( Exception ex )
+					catch( Exception )
 					{						
 					}					
 				}
@@ -403,7 +403,7 @@ namespace PelbeLix
 						{
 							gameServer.SendTo(ac.PlayerID, __packetToSend, 0, SendFlags.NoLoopback | SendFlags.Guaranteed);
 						}
-						catch(Exception ex)
+						catch(Exception)
 						{						
 						}					
 					}
@@ -485,7 +485,7 @@ namespace PelbeLix
 
 			// DestroyClient can throw, for example when the player has already disconnected. The
 			// error is logged and the removal above still stands.
-			NetworkPacket dummyPacket = new Microsoft.DirectX.DirectPlay.NetworkPacket();
+			NetworkPacket dummyPacket = new NetworkPacket();
 			try
 			{
 				gameServer.DestroyClient(attachedClient.PlayerID, dummyPacket);
